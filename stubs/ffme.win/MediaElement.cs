@@ -90,59 +90,57 @@ namespace Unosquare.FFME
             Position = TimeSpan.Zero;
             IsOpen = true;
 
-            if (LoadedBehavior == MediaPlaybackState.Manual)
-            {
-                SetState(MediaPlaybackState.Stop);
-                return true;
-            }
-            return await GoTo(LoadedBehavior);
+            // Manual leaves the media stopped at the start.
+            return await GoTo(LoadedBehavior == MediaPlaybackState.Manual ? MediaPlaybackState.Stop : LoadedBehavior);
         }
 
         /// <summary>Starts the clock; from the end, it starts again at zero.</summary>
-        public Task<bool> Play()
+        public Task<bool> Play() => Run(() =>
         {
-            if (!IsOpen) return Task.FromResult(false);
             if (Position >= NaturalDuration) Position = TimeSpan.Zero;
             _clockStart = Position;
             _clock.Restart();
             _timer.Start();
             IsPlaying = true;
             SetState(MediaPlaybackState.Play);
-            return Task.FromResult(true);
-        }
+        });
 
         /// <summary>Stops the clock where it is.</summary>
-        public Task<bool> Pause()
+        public Task<bool> Pause() => Run(() =>
         {
-            if (!IsOpen) return Task.FromResult(false);
             StopClock();
             SetState(MediaPlaybackState.Pause);
-            return Task.FromResult(true);
-        }
+        });
 
         /// <summary>Closes the media.</summary>
-        public Task<bool> Close()
+        public Task<bool> Close() => Run(() =>
         {
-            if (!IsOpen) return Task.FromResult(false);
             StopClock();
             IsOpen = false;
             Position = TimeSpan.Zero;
             NaturalDuration = TimeSpan.Zero;
             SetState(MediaPlaybackState.Close);
-            return Task.FromResult(true);
-        }
+        });
 
         /// <summary>Moves one frame on.</summary>
-        public Task<bool> StepForward() => Step(1);
+        public Task<bool> StepForward() => Run(() => Position += TimeSpan.FromSeconds(1 / _frameRate));
 
         /// <summary>Moves one frame back.</summary>
-        public Task<bool> StepBackward() => Step(-1);
+        public Task<bool> StepBackward() => Run(() => Position -= TimeSpan.FromSeconds(1 / _frameRate));
 
-        private Task<bool> Step(int frames)
+        /// <summary>
+        /// Runs a command on open media from the dispatcher's queue, so that, as with a real player,
+        /// it finishes after its caller has yielded (PlaybackWindow closes itself again once Close is
+        /// done). False when no media is open.
+        /// </summary>
+        private async Task<bool> Run(Action command)
         {
-            if (!IsOpen) return Task.FromResult(false);
-            Position += TimeSpan.FromSeconds(frames / _frameRate);
-            return Task.FromResult(true);
+            return await Dispatcher.InvokeAsync(() =>
+            {
+                if (!IsOpen) return false;
+                command();
+                return true;
+            });
         }
 
         private Task<bool> GoTo(MediaPlaybackState state)
@@ -152,10 +150,7 @@ namespace Unosquare.FFME
                 case MediaPlaybackState.Play: return Play();
                 case MediaPlaybackState.Pause: return Pause();
                 case MediaPlaybackState.Close: return Close();
-                case MediaPlaybackState.Stop:
-                    if (!IsOpen) return Task.FromResult(false);
-                    Stop();
-                    return Task.FromResult(true);
+                case MediaPlaybackState.Stop: return Run(Stop);
                 default: return Task.FromResult(true);
             }
         }
