@@ -35,6 +35,7 @@ namespace Unosquare.FFME
         private bool _ticking;
         private double _frameRate;
 
+        /// <summary>Creates a closed element; UnloadedBehavior applies when it is unloaded.</summary>
         public MediaElement()
         {
             _timer = new DispatcherTimer(DispatcherPriority.Render, Dispatcher) { Interval = TimeSpan.FromMilliseconds(40) };
@@ -45,12 +46,14 @@ namespace Unosquare.FFME
         /// <summary>Raised on every change of state.</summary>
         public event EventHandler<MediaStateChangedEventArgs> MediaStateChanged;
 
+        /// <summary>The playback position; setting it seeks.</summary>
         public TimeSpan Position
         {
             get { return (TimeSpan)GetValue(PositionProperty); }
             set { SetValue(PositionProperty, value); }
         }
 
+        /// <summary>The duration of the open media; zero when closed.</summary>
         public TimeSpan NaturalDuration
         {
             get { return (TimeSpan)GetValue(NaturalDurationProperty); }
@@ -63,8 +66,10 @@ namespace Unosquare.FFME
         /// <summary>The state the element goes to when it is unloaded; Manual does nothing.</summary>
         public MediaPlaybackState UnloadedBehavior { get; set; } = MediaPlaybackState.Close;
 
+        /// <summary>True while media is open.</summary>
         public bool IsOpen { get; private set; }
 
+        /// <summary>True while the clock runs.</summary>
         public bool IsPlaying { get; private set; }
 
         /// <summary>

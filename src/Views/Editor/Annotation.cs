@@ -9,6 +9,7 @@ namespace Tao.Views.Editor
         /// <summary>隐藏的对象不绘制、不参与命中（如正在编辑的文字）</summary>
         public bool Hidden { get; set; }
 
+        /// <summary>颜色；SupportsColor 为 false 时不用</summary>
         public Color Color { get; set; }
 
         /// <summary>能否改色；马赛克不能</summary>
@@ -23,11 +24,13 @@ namespace Tao.Views.Editor
         /// </summary>
         public virtual Annotation Clone() => (Annotation)MemberwiseClone();
 
+        /// <summary>画到 Dc；PixelsPerDip 用于文字</summary>
         public abstract void Render(DrawingContext Dc, double PixelsPerDip);
 
         /// <summary>点 P 是否命中；Tolerance 为内容坐标下的容差</summary>
         public abstract bool HitTest(Point P, double Tolerance);
 
+        /// <summary>平移 V（图像像素）</summary>
         public abstract void Move(Vector V);
 
         /// <summary>应用 S/M/L 档位的尺寸</summary>

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
