@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Tao.CustomControl;
+using Tao.Helper;
 
 namespace Tao.Views
 {
@@ -174,9 +175,9 @@ namespace Tao.Views
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                ErrorHelper.ShowError(this, ex, Tr.Get("EditorSaveFailed"));
             }
 
 

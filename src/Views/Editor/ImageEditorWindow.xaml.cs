@@ -1302,7 +1302,13 @@ namespace Tao.Views.Editor
         {
             if (BlockIfTrialExpired()) return false;
             // Rendered before the path dialog, which also commits any open text box.
-            var Img = Render();
+            BitmapSource Img;
+            try { Img = Render(); }
+            catch (Exception E)
+            {
+                ErrorHelper.ShowError(this, E, Tr.Get("EditorSaveFailed"));
+                return false;
+            }
             string Path = EditorImageIO.AskSavePath(this, _name);
             if (Path == null) return false;
             try
