@@ -149,12 +149,12 @@ namespace Tao.Views
             btnDone.Content = count == 0 ? "Done" : $"Add {count} frame{(count == 1 ? "" : "s")}";
         }
 
-        private async void MetroWindow_Loaded(object sender, RoutedEventArgs e)
+        private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             await mainMedia.Open(new Uri(_filename));
         }
 
-        private async void MetroWindow_Closing(object sender, CancelEventArgs e)
+        private async void Window_Closing(object sender, CancelEventArgs e)
         {
             if (_mediaClosed || mainMedia == null || !mainMedia.IsOpen)
             {
