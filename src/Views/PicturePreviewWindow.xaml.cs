@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -18,7 +17,7 @@ namespace Tao.Views
     public partial class PicturePreviewWindow : AppWindow
     {
         /// <summary>
-        /// Set on press and cleared on release; Domousemove also checks the live button state, so a
+        /// Set on press and cleared on release; DoMouseMove also checks the live button state, so a
         /// release missed outside the window cannot keep a drag going.
         /// </summary>
         bool mouseDown;
@@ -48,34 +47,34 @@ namespace Tao.Views
 
         private void Imageview_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            var img = sender as ContentControl;
-            if (img == null)
+            var obj = sender as ContentControl;
+            if (obj == null)
                 return;
-            img.ReleaseMouseCapture();
+            obj.ReleaseMouseCapture();
             mouseDown = false;
         }
 
         private void Imageview_MouseMove(object sender, MouseEventArgs e)
         {
-            var img = sender as ContentControl;
-            if (img == null)
+            var obj = sender as ContentControl;
+            if (obj == null)
                 return;
 
             if (mouseDown)
             {
-                Domousemove(img, e);
+                DoMouseMove(obj, e);
             }
         }
 
-        private void Domousemove(ContentControl img, MouseEventArgs e)
+        private void DoMouseMove(ContentControl obj, MouseEventArgs e)
         {
             if (e.LeftButton != MouseButtonState.Pressed)
                 return;
             // Children[1] must stay the TranslateTransform; the XAML group declares ScaleTransform
             // first and TranslateTransform second.
-            var transform = (((imgPreview.FindResource("Imageview") as TransformGroup).Children[1]) as TranslateTransform);
+            var transform = (imgPreview.FindResource("Imageview") as TransformGroup).Children[1] as TranslateTransform;
 
-            var point = e.GetPosition(img);
+            var point = e.GetPosition(obj);
 
             // The image moves by the pointer's movement: going from X=100 to X=130 adds 30 to the
             // offset.
@@ -96,39 +95,39 @@ namespace Tao.Views
                 return;
             var point = e.GetPosition(obj);
 
-            var group = (imgPreview.FindResource("Imageview") as TransformGroup);
+            var group = imgPreview.FindResource("Imageview") as TransformGroup;
 
             // A standard wheel notch of 120 gives a 0.12 scale step; scrolling down gives a
             // negative step.
-            var delta = (double)e.Delta * 0.001;
+            var delta = e.Delta * 0.001;
 
 
 
-            DowheelZoom(group, point, delta);
+            DoWheelZoom(group, point, delta);
         }
-        private void DowheelZoom(TransformGroup group, Point point, double delta)
+        private void DoWheelZoom(TransformGroup group, Point point, double delta)
         {
             // The pointer is mapped into unscaled image space before the scale changes, so the
             // same image point can be put back under the cursor.
             var inverse = group.Inverse.Transform(point);
-            var centerXY = (((ScaleTransform)(group.Children[0])));
+            var scale = (ScaleTransform)group.Children[0];
 
             // The scale stays within 0.1 to 3. A step that would leave that range is dropped, not
             // clamped: at 2.95, +0.12 is ignored.
-            if ((centerXY.ScaleX + delta) < 0.1 || (centerXY.ScaleX + delta) > 3)
+            if ((scale.ScaleX + delta) < 0.1 || (scale.ScaleX + delta) > 3)
                 return;
 
-            centerXY.ScaleX += delta;
-            centerXY.ScaleY += delta;
+            scale.ScaleX += delta;
+            scale.ScaleY += delta;
 
-            var transform = ((TranslateTransform)(group.Children[1]));
+            var transform = (TranslateTransform)group.Children[1];
 
 
 
             // The offset solves inverse * scale + offset = point. With inverse.X 100, new scale
             // 1.12 and pointer 100, the offset is -12.
-            transform.X = -1 * ((inverse.X * centerXY.ScaleX) - point.X);
-            transform.Y = -1 * ((inverse.Y * centerXY.ScaleY) - point.Y);
+            transform.X = -1 * ((inverse.X * scale.ScaleX) - point.X);
+            transform.Y = -1 * ((inverse.Y * scale.ScaleY) - point.Y);
 
 
         }
