@@ -184,7 +184,7 @@ namespace Tao.Views.Editor
             // and the real fit happens here.
             Loaded += (S, E) =>
             {
-                _viewDpi = Math.Max(1, Dpi.For(this).Item1);
+                _viewDpi = Math.Max(1, Dpi.For(this).X);
                 ZoomFit();
                 Focus();
             };
@@ -593,7 +593,7 @@ namespace Tao.Views.Editor
         }
 
         /// <summary>指针按下，已转换为文档坐标</summary>
-        private void PointerDown(Point p, int ClickCount)
+        private void PointerDown(Point P, int ClickCount)
         {
             // A click with a text box open only commits it; it starts nothing else and takes no
             // capture.
@@ -604,27 +604,27 @@ namespace Tao.Views.Editor
                 case EditorTool.Select:
                     // The first click of a double-click has already selected the text and started
                     // a move; the second switches to editing.
-                    if (ClickCount == 2 && HitTest(p) is TextAnnotation HitTextObj)
+                    if (ClickCount == 2 && HitTest(P) is TextAnnotation HitTextObj)
                     {
                         BeginEditText(HitTextObj);
                         return;
                     }
-                    Annotation Hit = HitTest(p);
+                    Annotation Hit = HitTest(P);
                     SetSelected(Hit);
                     if (Hit == null) return;
-                    StartMove(p);
+                    StartMove(P);
                     break;
 
                 case EditorTool.Text:
                     // Clicking existing text edits it instead of stacking new text on top.
-                    if (HitTest(p) is TextAnnotation NewTextHit) { BeginEditText(NewTextHit); return; }
-                    BeginNewText(p);
+                    if (HitTest(P) is TextAnnotation NewTextHit) { BeginEditText(NewTextHit); return; }
+                    BeginNewText(P);
                     return;
 
                 case EditorTool.Marker:
-                    if (HitSelected(p))
+                    if (HitSelected(P))
                     {
-                        StartMove(p);
+                        StartMove(P);
                     }
                     else
                     {
@@ -634,7 +634,7 @@ namespace Tao.Views.Editor
                         int Number = _items.OfType<MarkerAnnotation>().Select(M => M.Number).DefaultIfEmpty(0).Max() + 1;
                         var Marker = new MarkerAnnotation
                         {
-                            Center = p,
+                            Center = P,
                             Number = Number,
                             Radius = _sizes.MarkerRadius(_level),
                             Color = _color,
@@ -642,7 +642,7 @@ namespace Tao.Views.Editor
                         _items.Add(Marker);
                         SetSelected(Marker);
                         Redraw();
-                        StartMove(p);
+                        StartMove(P);
                         // Dragging straight after placing the marker moves it without a second
                         // undo step.
                         _moveStarted = true; // 落点移动属于"新建"，只算一次修改
@@ -651,27 +651,27 @@ namespace Tao.Views.Editor
 
                 case EditorTool.Crop:
                     // A double-click inside the pending selection applies it.
-                    if (ClickCount == 2 && _cropRect is Rect R && R.Contains(p))
+                    if (ClickCount == 2 && _cropRect is Rect R && R.Contains(P))
                     {
                         ApplyCrop();
                         return;
                     }
-                    _dragStart = ClampToImage(p);
+                    _dragStart = ClampToImage(P);
                     _cropRect = null;
                     UpdateCropChip();
                     break;
 
                 default:
-                    if (HitSelected(p))
+                    if (HitSelected(P))
                     {
-                        StartMove(p);
+                        StartMove(P);
                     }
                     else
                     {
                         SetSelected(null);
                         // Only mosaic is clamped at the start; other shapes may begin outside and
                         // are clipped by the surface.
-                        _dragStart = (_tool == EditorTool.Mosaic) ? ClampToImage(p) : p;
+                        _dragStart = (_tool == EditorTool.Mosaic) ? ClampToImage(P) : P;
                         // Null for tools without a drag shape, so FinishDrag then adds nothing.
                         _drawing = CreateShape(_dragStart);
                         OverlayLayer.InvalidateVisual();
@@ -693,30 +693,30 @@ namespace Tao.Views.Editor
         private void Surface_MouseMove(object Sender, MouseEventArgs E)
             => PointerMove(DocPoint(E), Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
 
-        private void PointerMove(Point p, bool Shift)
+        private void PointerMove(Point P, bool Shift)
         {
             if (!_dragging)
             {
-                UpdateHoverCursor(p);
+                UpdateHoverCursor(P);
                 return;
             }
 
             if (_moving)
             {
-                Vector V = p - _lastPoint;
+                Vector V = P - _lastPoint;
                 // Moves under 0.01 units are ignored so jitter neither moves anything nor opens an
                 // undo step.
                 if (V.LengthSquared < 1e-4 || _selected == null) return;
                 if (!_moveStarted) { BeginChange(); _moveStarted = true; }
                 _selected.Move(V);
-                _lastPoint = p;
+                _lastPoint = P;
                 Redraw();
                 return;
             }
 
             if (_tool == EditorTool.Crop)
             {
-                Point End = ClampToImage(p);
+                Point End = ClampToImage(P);
                 // Rect(Point, Point) normalises the corners, so the drag can go in any direction.
                 _cropRect = new Rect(_dragStart, End);
                 OverlayLayer.InvalidateVisual();
@@ -724,7 +724,7 @@ namespace Tao.Views.Editor
             }
             else if (_drawing != null)
             {
-                UpdateShape(_drawing, p, Shift);
+                UpdateShape(_drawing, P, Shift);
                 OverlayLayer.InvalidateVisual();
             }
         }
@@ -1057,13 +1057,11 @@ namespace Tao.Views.Editor
         /// <summary>裁剪尺寸标签：贴在选区右下并实时更新</summary>
         private void UpdateCropChip()
         {
-            Rect R;
-            if (_tool != EditorTool.Crop || !(_cropRect is Rect CropValue))
+            if (_tool != EditorTool.Crop || !(_cropRect is Rect R))
             {
                 CropChip.Visibility = Visibility.Collapsed;
                 return;
             }
-            R = CropValue;
 
             TxtCropSize.Text = $"{Math.Round(R.Width)} × {Math.Round(R.Height)}";
             CropChip.Visibility = Visibility.Visible;
@@ -1163,7 +1161,7 @@ namespace Tao.Views.Editor
             if (_autoFit) ZoomFit();
         }
 
-        private void Scroller_ScrollChanged(object Sender, System.Windows.Controls.ScrollChangedEventArgs E)
+        private void Scroller_ScrollChanged(object Sender, ScrollChangedEventArgs E)
         {
             UpdateCropChip();
         }
@@ -1192,25 +1190,25 @@ namespace Tao.Views.Editor
         }
 
         /// <summary>Escape：文字提交 → 放弃在建图元 → 取消裁剪选区 → 取消选中</summary>
-        private bool HandleKey(Key key, bool ctrl, bool shift)
+        private bool HandleKey(Key Key, bool Ctrl, bool Shift)
         {
             // While the text box has focus, only Esc and Ctrl+Enter are taken; everything else is
             // left to the box.
             if (_textBox != null && _textBox.IsKeyboardFocusWithin)
             {
-                if (key == Key.Escape || (key == Key.Return && ctrl)) { CommitText(); return true; }
+                if (Key == Key.Escape || (Key == Key.Return && Ctrl)) { CommitText(); return true; }
                 return false; // 文本框内的撤销/删除交还给文本框
             }
 
-            if (ctrl)              // Ctrl 组合键：撤销/重做、复制、保存、缩放
+            if (Ctrl)              // Ctrl 组合键：撤销/重做、复制、保存、缩放
             {
-                switch (key)
+                switch (Key)
                 {
-                    case Key.Z: if (shift) Redo(); else Undo(); break;
+                    case Key.Z: if (Shift) Redo(); else Undo(); break;
                     case Key.Y: Redo(); break;
                     case Key.C: Copy(); break;
                     // Ctrl+S finishes and returns the result; Ctrl+Shift+S only writes a file.
-                    case Key.S: if (shift) SaveAs(); else Done(); break;
+                    case Key.S: if (Shift) SaveAs(); else Done(); break;
                     case Key.D0: case Key.NumPad0: ZoomFit(); break;
                     case Key.D1: case Key.NumPad1: _autoFit = false; SetZoom(1); break;
                     case Key.Add: case Key.OemPlus: ZoomStep(true); break;
@@ -1220,7 +1218,7 @@ namespace Tao.Views.Editor
                 return true;
             }
 
-            switch (key)
+            switch (Key)
             {
                 case Key.Back:
                 case Key.Delete:
@@ -1238,7 +1236,7 @@ namespace Tao.Views.Editor
 
                 case Key.Left: case Key.Up: case Key.Right: case Key.Down:
                     // Steps are in image pixels, and every press is its own undo step.
-                    Nudge(key, shift ? 10 : 1);  // 微调属于改动
+                    Nudge(Key, Shift ? 10 : 1);  // 微调属于改动
                     break;
 
                 // 工具快捷键 V R E A L P H T M N C
